@@ -405,7 +405,7 @@ namespace InventorUtils
         public void CloseDoc()
         {
             this.Server.Close();
-            Marshal.ReleaseComObject(m_openDoc);
+            if (Marshal.IsComObject(m_openDoc)) Marshal.ReleaseComObject(m_openDoc);
             m_openDoc      = null;
         }
         /// <summary>

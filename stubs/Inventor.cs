@@ -114,6 +114,7 @@ namespace Inventor
             noNamespaces.Add("", "");
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
+            settings.Encoding = new System.Text.UTF8Encoding(false);
             using (XmlWriter writer = XmlWriter.Create(fileName, settings))
             {
                 new XmlSerializer(data.GetType()).Serialize(writer, data, noNamespaces);

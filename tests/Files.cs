@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Xml.Serialization;
+using InventorUtils.XmlHelpers;
 using Xunit;
 
 // The stand-in for Inventor keeps its active project process-wide, so tests run one at a time.
@@ -27,6 +29,17 @@ namespace InventorUtils.Tests
             string path = Path.Combine(folder, name);
             System.IO.File.WriteAllText(path, xml);
             return path;
+        }
+
+        /// <summary>The redirection XML that the document's file holds.</summary>
+        public static RedirectionsOuterTag ReadRedirections(string documentFile)
+        {
+            Apprentice apprentice = new Apprentice();
+            apprentice.OpenDoc(documentFile);
+            XmlSerializer serializer = new XmlSerializer(typeof(RedirectionsOuterTag));
+            RedirectionsOuterTag redirections = (RedirectionsOuterTag)serializer.Deserialize(new StringReader(apprentice.RedirectionInfo));
+            apprentice.CloseDoc();
+            return redirections;
         }
 
         /// <summary>Makes the project the active one, as it is on a machine before a utility starts.</summary>
