@@ -10,27 +10,17 @@ namespace CMPNetModule
     [AttributeUsage(AttributeTargets.Class)]
     public class PSPClassAttribute : Attribute
     {
-        private string m_description;
-
         public PSPClassAttribute(string description)
         {
-            m_description = description;
         }
-
-        public string Description { get { return m_description; } }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PSPMethodAttribute : Attribute
     {
-        private string m_description;
-
         public PSPMethodAttribute(string description)
         {
-            m_description = description;
         }
-
-        public string Description { get { return m_description; } }
     }
 
     /// <summary>

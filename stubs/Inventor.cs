@@ -715,7 +715,6 @@ namespace Inventor
         /// <summary>The path of the first library, which is the content center's.</summary>
         public string ContentCenterPath
         {
-            get { return m_project.Libraries[0].Path; }
             set
             {
                 m_project.Libraries[0].Path = value;
