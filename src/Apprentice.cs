@@ -962,7 +962,7 @@ namespace InventorUtils
             List<string> oldNameTokens = new List<string>(oldNameTrimmed.Split(tokens));
             int matchCount = 0;
             int iOld = oldNameTokens.Count - 1;
-            for (int iNew = newNameTokens.Count - 1; iNew >= 0; --iNew)
+            for (int iNew = newNameTokens.Count - 1; iNew >= 0 && iOld >= 0; --iNew)
             {
                 string newToken = newNameTokens[iNew];
                 string oldToken = oldNameTokens[iOld];
@@ -981,6 +981,8 @@ namespace InventorUtils
         /// </summary>
         public void SetCacheReferencedFileName(string oldRefFullFileName, string newRefFullFileName)
         {
+            if (m_rfCache == null)
+                FillCachedRefFiles();
             if (!string.IsNullOrEmpty(oldRefFullFileName) && !string.IsNullOrEmpty(newRefFullFileName))
             {
                 foreach (ReferenceFileCacheEntry rfcEntry in m_rfCache)

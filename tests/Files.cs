@@ -31,6 +31,15 @@ namespace InventorUtils.Tests
             return path;
         }
 
+        /// <summary>Writes a document and opens it.</summary>
+        public static Apprentice Open(string name, string xml, out string documentFile)
+        {
+            documentFile = Write(name, xml);
+            Apprentice apprentice = new Apprentice();
+            apprentice.OpenDoc(documentFile);
+            return apprentice;
+        }
+
         /// <summary>The redirection XML that the document's file holds.</summary>
         public static RedirectionsOuterTag ReadRedirections(string documentFile)
         {
