@@ -276,13 +276,7 @@ namespace Inventor
 
         public List<ReferencedFileDescriptor> ReferencedFileDescriptors
         {
-            get
-            {
-                List<ReferencedFileDescriptor> descriptors = new List<ReferencedFileDescriptor>();
-                foreach (ReferenceData reference in m_data.References)
-                    descriptors.Add(new ReferencedFileDescriptor(reference));
-                return descriptors;
-            }
+            get { return m_data.References.ConvertAll(delegate(ReferenceData reference) { return new ReferencedFileDescriptor(reference); }); }
         }
 
         public ReferencedOLEFileDescriptors ReferencedOLEFileDescriptors
@@ -341,13 +335,7 @@ namespace Inventor
 
         public List<FileDescriptor> ReferencedFileDescriptors
         {
-            get
-            {
-                List<FileDescriptor> descriptors = new List<FileDescriptor>();
-                foreach (ReferenceData reference in m_references)
-                    descriptors.Add(new FileDescriptor(reference));
-                return descriptors;
-            }
+            get { return m_references.ConvertAll(delegate(ReferenceData reference) { return new FileDescriptor(reference); }); }
         }
     }
 
@@ -509,65 +497,62 @@ namespace Inventor
     #endregion
 
     #region iParts and iAssemblies
-    public class PartComponentDefinition
+    /// <summary>What a part's and an assembly's definition share: the member link and the factory table.</summary>
+    public abstract class ConfigurableComponentDefinition
     {
-        private DocumentData m_data;
+        protected DocumentData m_data;
 
-        internal PartComponentDefinition(DocumentData data)
+        protected ConfigurableComponentDefinition(DocumentData data)
         {
             m_data = data;
+        }
+
+        /// <summary>Null where the document is not a member.</summary>
+        protected FactoryMember LinkedMember
+        {
+            get { return m_data.Member ? new FactoryMember(m_data) : null; }
+        }
+
+        /// <summary>Null where the document is not a factory.</summary>
+        protected Factory<TRow> FactoryWithRows<TRow>(Converter<RowData, TRow> toRow)
+        {
+            if (!m_data.Factory)
+                return null;
+            return new Factory<TRow>(m_data.Rows.ConvertAll(toRow));
+        }
+    }
+
+    public class PartComponentDefinition : ConfigurableComponentDefinition
+    {
+        internal PartComponentDefinition(DocumentData data)
+            : base(data)
+        {
         }
 
         public bool IsiPartMember { get { return m_data.Member; } }
         public bool IsiPartFactory { get { return m_data.Factory; } }
-
-        public FactoryMember iPartMember
-        {
-            get { return m_data.Member ? new FactoryMember(m_data) : null; }
-        }
+        public FactoryMember iPartMember { get { return LinkedMember; } }
 
         public Factory<iPartTableRow> iPartFactory
         {
-            get
-            {
-                if (!m_data.Factory)
-                    return null;
-                List<iPartTableRow> rows = new List<iPartTableRow>();
-                foreach (RowData row in m_data.Rows)
-                    rows.Add(new iPartTableRow(row));
-                return new Factory<iPartTableRow>(rows);
-            }
+            get { return FactoryWithRows(delegate(RowData row) { return new iPartTableRow(row); }); }
         }
     }
 
-    public class AssemblyComponentDefinition
+    public class AssemblyComponentDefinition : ConfigurableComponentDefinition
     {
-        private DocumentData m_data;
-
         internal AssemblyComponentDefinition(DocumentData data)
+            : base(data)
         {
-            m_data = data;
         }
 
         public bool IsiAssemblyMember { get { return m_data.Member; } }
         public bool IsiAssemblyFactory { get { return m_data.Factory; } }
-
-        public FactoryMember iAssemblyMember
-        {
-            get { return m_data.Member ? new FactoryMember(m_data) : null; }
-        }
+        public FactoryMember iAssemblyMember { get { return LinkedMember; } }
 
         public Factory<iAssemblyTableRow> iAssemblyFactory
         {
-            get
-            {
-                if (!m_data.Factory)
-                    return null;
-                List<iAssemblyTableRow> rows = new List<iAssemblyTableRow>();
-                foreach (RowData row in m_data.Rows)
-                    rows.Add(new iAssemblyTableRow(row));
-                return new Factory<iAssemblyTableRow>(rows);
-            }
+            get { return FactoryWithRows(delegate(RowData row) { return new iAssemblyTableRow(row); }); }
         }
     }
 
