@@ -859,7 +859,7 @@ namespace InventorUtils
         {
             m_rfCache           = new List<ReferenceFileCacheEntry>();
             ReferenceInfo refInfo  = new ReferenceInfo(this.Server, this.Doc);
-            foreach (object fileSelected in this.Doc.File.ReferencedFileDescriptors)
+            foreach (object fileSelected in (this.InventorVersion <= 10 ? (System.Collections.IEnumerable)this.Doc.ReferencedFileDescriptors : this.Doc.File.ReferencedFileDescriptors))
             {
                 bool isDatabaseRedirection = true;
                 string fullFileName     = null;
@@ -1001,7 +1001,7 @@ namespace InventorUtils
         /// at the 1-based index whose original name equals the old entry's name, then any entry
         /// with that original name, then any entry whose original name already equals the new name.
         /// Last, for library references only, an entry with index -1 is taken when at least its
-        /// last two path segments match.
+        /// last two path segments match. An old entry that matches none leaves the cache unchanged.
         /// </summary>
         public void SetCacheReferencedFileName(int index, ReferenceFileCacheEntry oldRefEntry, string newName)
         {
@@ -1063,12 +1063,13 @@ namespace InventorUtils
                             rfcEntry.OriginalFullFileName = oldRefEntry.FullFileName;
                             rfcEntry.OriginalLibraryName = oldRefEntry.OriginalLibraryName;
                             rfcEntry.NewFullFileName = newName;
+                            entryFound = true;
                             break;
                         }
                     }
                 }
             }
-            if (!string.IsNullOrEmpty(rfcEntry.OriginalLibraryName))
+            if (entryFound && !string.IsNullOrEmpty(rfcEntry.OriginalLibraryName))
             {
                 int libCount       = 0;
                 string[] libNames  = new string[0];

@@ -68,7 +68,7 @@ namespace InventorUtils
 
         /// <summary>
         /// Returns false when the file is missing or any Apprentice call throws; the exception is
-        /// swallowed, so the caller sees only -1.
+        /// swallowed, so the caller sees only -1, and a document left open is closed.
         /// </summary>
         private bool UpdateReferences(string strParentFullFileName, Dictionary<string, string> refMap)
         {
@@ -76,9 +76,9 @@ namespace InventorUtils
 
             if (File.Exists(strParentFullFileName))
             {
+                Apprentice appr = new Apprentice();
                 try
                 {
-                    Apprentice appr = new Apprentice();
                     appr.OpenDoc(strParentFullFileName);
 
                     // Cache positions are 1-based, so the first entry is addressed as index 1.
@@ -146,6 +146,8 @@ namespace InventorUtils
                 }
                 catch (Exception)
                 {
+                    if (appr.Doc != null)
+                        appr.CloseDoc();
                 }
             }
 

@@ -144,9 +144,14 @@ namespace Inventor
         {
         }
 
+        /// <summary>Version 12, or the major version that APPRENTICE_VERSION names.</summary>
         public SoftwareVersion SoftwareVersion
         {
-            get { return new SoftwareVersion(12, 0, 0); }
+            get
+            {
+                string major = Environment.GetEnvironmentVariable("APPRENTICE_VERSION");
+                return new SoftwareVersion(string.IsNullOrEmpty(major) ? 12 : int.Parse(major), 0, 0);
+            }
         }
 
         public FileLocations FileLocations

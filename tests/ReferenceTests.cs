@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using InventorUtils.XmlHelpers;
@@ -11,16 +12,34 @@ namespace InventorUtils.Tests
         public void ListsReferencesByRedirectionIndexWithOleAndLibraryReferences()
         {
             Files.UseProject(Files.Project);
+            string document = Files.Write("Asm.iam", Files.Assembly);
             Apprentice apprentice = new Apprentice();
-            apprentice.OpenDoc(Files.Write("Asm.iam", Files.Assembly));
+            apprentice.OpenDoc(document);
+            string[] files = { @"C:\Lib\Std\Screw.ipt", @"C:\Work\Plate.ipt", @"C:\Work\Sheet.xls" };
 
-            Assert.Equal(new string[] { @"C:\Lib\Std\Screw.ipt", @"C:\Work\Plate.ipt", @"C:\Work\Sheet.xls" }, apprentice.GetCacheReferencedFiles());
+            Assert.Equal(files, apprentice.GetCacheReferencedFiles());
             List<ReferenceFileCacheEntry> entries = apprentice.GetCacheReferencedEntries();
             Assert.Equal(new int[] { 1, 2, 3 }, entries.ConvertAll(e => e.RedirectionIndex));
             Assert.Equal(new bool[] { true, true, false }, entries.ConvertAll(e => e.IsDatabaseRedirection));
             Assert.Equal("Std", entries[0].OriginalLibraryName);
             Assert.Equal(@"C:\Lib\Std", entries[0].OriginalLibraryPath);
             Assert.True(string.IsNullOrEmpty(entries[1].OriginalLibraryName));
+
+            // Version 10 and earlier read the document's own descriptors, which carry no library names.
+            Environment.SetEnvironmentVariable("APPRENTICE_VERSION", "10");
+            try
+            {
+                Apprentice older = new Apprentice();
+                older.OpenDoc(document);
+                Assert.Equal(files, older.GetCacheReferencedFiles());
+                entries = older.GetCacheReferencedEntries();
+                Assert.Equal(new bool[] { true, true, false }, entries.ConvertAll(e => e.IsDatabaseRedirection));
+                Assert.Null(entries[0].OriginalLibraryName);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APPRENTICE_VERSION", null);
+            }
         }
 
         [Fact]
@@ -93,10 +112,15 @@ namespace InventorUtils.Tests
             Files.UseProject(Files.Project);
             string document;
             Apprentice apprentice = Files.Open("Asm.iam", Files.Assembly, out document);
-            apprentice.GetCacheReferencedEntries();
+            List<ReferenceFileCacheEntry> entries = apprentice.GetCacheReferencedEntries();
+            // An old entry that matches no reference, addressed by an index in the cache and past its end.
+            ReferenceFileCacheEntry nut = new ReferenceFileCacheEntry(@"D:\Old\Nut.ipt", true, 6, "Std", @"D:\Old");
+            apprentice.SetCacheReferencedFileName(1, nut, @"C:\Lib\Std\M8\Nut.ipt");
+            apprentice.SetCacheReferencedFileName(9, nut, @"C:\Lib\Std\M8\Nut.ipt");
 
             apprentice.SaveRedirectionInfo();
 
+            Assert.Null(entries[0].NewLibraryName);
             Assert.Equal(Files.Assembly, File.ReadAllText(document));
         }
     }
