@@ -813,9 +813,9 @@ namespace InventorUtils
                 // The combined length is the ordinary references plus the OLE references. For
                 // example, 3 ordinary and 2 OLE references give 5 slots, and the OLE ones land at
                 // positions 3 and 4.
-                int allRefsOffset          = paramIndices.GetLength(0) + oleRefs.Count;
-                m_indices                 = new int[allRefsOffset];
-                m_currentPaths            = new string[allRefsOffset];
+                int allRefsCount          = paramIndices.GetLength(0) + oleRefs.Count;
+                m_indices                 = new int[allRefsCount];
+                m_currentPaths            = new string[allRefsCount];
                 int paramRefsCount;
                 for (paramRefsCount = 0; paramRefsCount < paramIndices.GetLength(0); ++paramRefsCount)
                 {
@@ -842,10 +842,10 @@ namespace InventorUtils
             /// </summary>
             public int RedirectionIndexFromFullFileName(string fullFileName)
             {
-                for (int exampleIndex = 0; exampleIndex < m_indices.GetLength(0); ++exampleIndex)
+                for (int i = 0; i < m_indices.GetLength(0); ++i)
                 {
-                    if (String.Compare(fullFileName, m_currentPaths[exampleIndex], true) == 0)
-                        return m_indices[exampleIndex];
+                    if (String.Compare(fullFileName, m_currentPaths[i], true) == 0)
+                        return m_indices[i];
                 }
                 return -1;
             }
@@ -953,10 +953,10 @@ namespace InventorUtils
         /// and ignoring trailing backslashes. For example, C:\A\B\x.ipt and D:\Q\B\x.ipt share "B"
         /// and "x.ipt", so the count is 2.
         /// </summary>
-        public int GetMatchingPathSegsCount(string newOrignalName, string oldOriginalName)
+        public int GetMatchingPathSegsCount(string newOriginalName, string oldOriginalName)
         {
             char[] tokens = { '\\' };
-            string newNameTrimmed = newOrignalName.TrimEnd('\\');
+            string newNameTrimmed = newOriginalName.TrimEnd('\\');
             string oldNameTrimmed = oldOriginalName.TrimEnd('\\');
             List<string> newNameTokens = new List<string>(newNameTrimmed.Split(tokens));
             List<string> oldNameTokens = new List<string>(oldNameTrimmed.Split(tokens));

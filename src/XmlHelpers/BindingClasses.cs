@@ -189,23 +189,23 @@ namespace InventorUtils.XmlHelpers
         /// </summary>
         public Redirection FindRedirectionByIndex(int redirectionIndex, bool isDatabaseRedirection)
         {
-            Redirections temp;
+            Redirections redirections;
 
             if (isDatabaseRedirection)
             {
-                temp = m_databaseRedirections;
+                redirections = m_databaseRedirections;
             }
             else
             {
-                temp = m_documentRedirections;
+                redirections = m_documentRedirections;
             }
 
-            if (temp == null || temp.RedirectionArray == null)
+            if (redirections == null || redirections.RedirectionArray == null)
             {
                 return null;
             }
 
-            foreach (Redirection redirection in temp.RedirectionArray)
+            foreach (Redirection redirection in redirections.RedirectionArray)
             {
                 if (redirection.Index == redirectionIndex)
                 {
