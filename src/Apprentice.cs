@@ -493,25 +493,21 @@ namespace InventorUtils
             if (redirTag.DatabaseRedirections == null)
             {
                 redirTag.DatabaseRedirections = new Redirections();
-                List<Redirection> redirList   = new List<Redirection>();
-                redirTag.DatabaseRedirections.RedirectionArray = redirList.ToArray();
+                redirTag.DatabaseRedirections.RedirectionArray = new Redirection[0];
             }
             else if(redirTag.DatabaseRedirections.RedirectionArray == null)
             {
-                List<Redirection> redirList   = new List<Redirection>();
-                redirTag.DatabaseRedirections.RedirectionArray = redirList.ToArray();
+                redirTag.DatabaseRedirections.RedirectionArray = new Redirection[0];
             }
 
             if (redirTag.DocumentRedirections == null)
             {
                 redirTag.DocumentRedirections = new Redirections();
-                List<Redirection> redirList   = new List<Redirection>();
-                redirTag.DocumentRedirections.RedirectionArray = redirList.ToArray();
+                redirTag.DocumentRedirections.RedirectionArray = new Redirection[0];
             }
             else if (redirTag.DocumentRedirections.RedirectionArray == null)
             {
-                List<Redirection> redirList   = new List<Redirection>();
-                redirTag.DocumentRedirections.RedirectionArray = redirList.ToArray();
+                redirTag.DocumentRedirections.RedirectionArray = new Redirection[0];
             }
 
             //Now alter/add redirection entries

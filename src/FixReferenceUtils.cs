@@ -112,8 +112,7 @@ namespace InventorUtils
                             // The first key whose file name matches wins, so two old paths with
                             // the same file name in different folders go to whichever key the
                             // dictionary yields first.
-                            Dictionary<string, string>.KeyCollection keyColl = refMap.Keys;
-                            foreach (string key in keyColl)
+                            foreach (string key in refMap.Keys)
                             {
                                 // LastIndexOf returns -1 when there is no backslash, so +1 gives 0
                                 // and the whole key is kept.
